@@ -1,5 +1,4 @@
 using DevSesh.Custom_Controls;
-using CommunityToolkit.Maui.Extensions;
 using CommunityToolkit.Maui.Views;
 
 namespace DevSesh.Views;

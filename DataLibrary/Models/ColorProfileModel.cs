@@ -1,0 +1,10 @@
+namespace DataLibrary.Models;
+
+public class ColorProfileModel
+{
+    #region Properties
+    public Color Projects { get; set; }
+    public Color Sessions { get; set; }
+    public Color Tasks { get; set; }
+    #endregion
+}
