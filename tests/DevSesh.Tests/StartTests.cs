@@ -1,0 +1,19 @@
+// Issue 3: DevSesh starts on the phone stand-in.
+using Xunit;
+
+namespace DevSesh.Tests;
+
+public class StartTests : PhoneTest
+{
+    [Fact]
+    public void FirstStart_ShowsTheSignInPopup_AndAGuestReachesTheDashboard()
+    {
+        string screen = Start();
+        Assert.Contains("=== LoginPage", screen);
+        Assert.Contains("--- popup Popup_LoginPage", screen);
+
+        screen = Run("tap Continue as Guest");
+        Assert.Contains("=== DashboardPage", screen);
+        Assert.DoesNotContain("popup", screen);
+    }
+}
