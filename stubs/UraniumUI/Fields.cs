@@ -77,7 +77,10 @@ public abstract class TextInputField : InputField
 
 public class TextField : TextInputField
 {
-    public TextField() : base(new Entry()) { }
+    public TextField() : this(new Entry()) { }
+
+    // As UraniumUI's TextField does, text typed in re-checks the validations and shows or hides the message
+    private TextField(Entry entry) : base(entry) => entry.TextChanged += (s, e) => { if (!string.IsNullOrEmpty(e.NewTextValue)) DisplayValidation(); };
 }
 
 public class EditorField : TextInputField
