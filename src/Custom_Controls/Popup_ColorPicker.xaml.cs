@@ -79,8 +79,8 @@ public partial class Popup_ColorPicker : Popup
     private void ApplyColor()
     {
         // Hex string without alpha, built from the slider values as they stand when Apply is
-        // pressed.
-        string result = new Color((float)RedValue_Slider.Value, (float)GreenValue_Slider.Value, (float)BlueValue_Slider.Value).ToArgbHex(false);
+        // pressed, rounded to the bytes the labels show (ToArgbHex alone truncates: 0.5 gave 7F, not 80).
+        string result = Color.FromRgb((int)MathF.Round(255 * (float)RedValue_Slider.Value), (int)MathF.Round(255 * (float)GreenValue_Slider.Value), (int)MathF.Round(255 * (float)BlueValue_Slider.Value)).ToArgbHex(false);
         // An unknown section saves nothing, but a sync still starts below.
         switch (_section)
         {
