@@ -138,6 +138,8 @@ public partial class ViewProjectPage : ContentPage, IQueryAttributable
             return;
         }
 
+        // An edit changes the same instance, so the context is cleared first for the bindings to read it again.
+        BindingContext = null;
         BindingContext = Project;
         ProjectLogo.Base64Source = Project.Logo;
 

@@ -26,6 +26,9 @@ public sealed class DeviceHost : IDisposable
     public static DeviceHost Start(string deviceFolder)
     {
         Environment.SetEnvironmentVariable("DEVSESH_DEVICE_DIR", deviceFolder);
+        // callers (tests) wait on pool threads: spare ones let the app's short Task.Delay timers fire while the host settles
+        ThreadPool.GetMinThreads(out int workers, out int io);
+        ThreadPool.SetMinThreads(Math.Max(workers, 8), io);
         var host = new DeviceHost();
         try { host.OnUi(() => host.Boot(deviceFolder)); }
         catch { host.ui.Stop(); throw; }
