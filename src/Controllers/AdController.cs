@@ -78,8 +78,6 @@ public class AdController
     // every action counts, at the threshold an interstitial is shown and counting starts again
     public void AdActionClicked(int value)
     {
-        if (IAP_AdsRemoved) return;
-
         ad_actions += value;
         if (ad_actions < ad_actions_threshold) return;
 
