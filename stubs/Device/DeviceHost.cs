@@ -135,7 +135,7 @@ public sealed class DeviceHost : IDisposable
         }
         else if (items.Count > 0 && Shell.FlyoutBehavior == FlyoutBehavior.Flyout) screen.Line("(menu: `menu` opens " + string.Join(", ", items.Select(i => i.title)) + ")");
         foreach (var alert in alerts.Take(1))
-            screen.Line($"*** {alert.Kind}: \"{alert.Title}\" {alert.Message}  {string.Join(" ", alert.Buttons.Select(b => "[" + b + "]"))}" + (alert.Kind == "Prompt" ? "  (answer with a button or the text)" : ""));
+            screen.Line($"*** Alert: \"{alert.Title}\" {alert.Message}  {string.Join(" ", alert.Buttons.Select(b => "[" + b + "]"))}");
         foreach (string toast in Toast.Shown.Skip(toasts_seen)) screen.Line("Toast: " + toast);
         foreach (string ad in CrossMauiMTAdmob.InterstitialsShown.Skip(ads_seen)) screen.Line("Ad shown: interstitial " + ad);
         if (phone.Clipboard.HasText) screen.Line("Clipboard: " + phone.Clipboard.Text);
@@ -221,10 +221,9 @@ public sealed class DeviceHost : IDisposable
                 send_tapped.Invoke(tap, [v, null]);
                 return null;
             }
-        if (shown.List is SelectableItemsView list && list.SelectionMode != SelectionMode.None)
+        if (shown.List is SelectableItemsView { SelectionMode: SelectionMode.Single } list)
         {
-            if (list.SelectionMode == SelectionMode.Single) list.SelectedItem = shown.Item;
-            else if (!list.SelectedItems.Remove(shown.Item)) list.SelectedItems.Add(shown.Item);
+            list.SelectedItem = shown.Item;
             return null;
         }
         return $"'{shown.Name ?? shown.Text}' does not respond to taps.";
@@ -240,29 +239,25 @@ public sealed class DeviceHost : IDisposable
     #endregion
 
     #region Alerts
-    sealed record Alert(string Kind, string Title, string Message, string[] Buttons, string Cancel, Action<string> Answer);
+    sealed record Alert(string Title, string Message, string[] Buttons, string Cancel, Action<string> Answer);
 
     string Answer(string button)
     {
         if (alerts.Count == 0) return "No alert is open.";
         var alert = alerts[0];
         string chosen = alert.Buttons.FirstOrDefault(b => string.Equals(b, button.Trim(), StringComparison.OrdinalIgnoreCase));
-        if (chosen == null && alert.Kind != "Prompt") return $"The alert has no button '{button}': {string.Join(", ", alert.Buttons)}.";
+        if (chosen == null) return $"The alert has no button '{button}': {string.Join(", ", alert.Buttons)}.";
         alerts.RemoveAt(0);
-        alert.Answer(chosen ?? button);
+        alert.Answer(chosen);
         return null;
     }
 
-    // DisplayAlert / DisplayActionSheet / DisplayPromptAsync requests from the app; they wait for `answer`
-    internal void Request(object arguments) => alerts.Add(arguments switch
+    // DisplayAlert requests from the app (the only kind it makes); they wait for `answer`
+    internal void Request(object arguments)
     {
-        AlertArguments a => new("Alert", a.Title, a.Message, Buttons(a.Accept, a.Cancel), a.Cancel, b => a.SetResult(a.Accept != null && b == a.Accept)),
-        ActionSheetArguments s => new("Action sheet", s.Title, "", Buttons([s.Destruction, .. s.Buttons ?? [], s.Cancel]), s.Cancel, s.SetResult),
-        PromptArguments p => new("Prompt", p.Title, p.Message, Buttons(p.Accept, p.Cancel), p.Cancel, b => p.SetResult(b == p.Cancel ? null : b == p.Accept ? p.InitialValue ?? "" : b)),
-        _ => throw new NotSupportedException(arguments?.GetType().Name),
-    });
-
-    static string[] Buttons(params string[] buttons) => buttons.Where(b => b != null).ToArray();
+        var a = arguments as AlertArguments ?? throw new NotSupportedException(arguments?.GetType().Name);
+        alerts.Add(new(a.Title, a.Message, new[] { a.Accept, a.Cancel }.Where(b => b != null).ToArray(), a.Cancel, b => a.SetResult(a.Accept != null && b == a.Accept)));
+    }
     #endregion
 }
 

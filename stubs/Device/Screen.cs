@@ -58,22 +58,21 @@ sealed class TextScreen
         foreach (var child in ((IVisualTreeElement)e).GetVisualChildren().OfType<Element>()) Walk(child, depth, list, item);
     }
 
-    // List items drawn through their ItemTemplate (or DataTemplateSelector) with the item as BindingContext
+    // List items drawn through their ItemTemplate with the item as BindingContext
     void Items(ItemsView list, int depth)
     {
         var source = list.ItemsSource?.Cast<object>().ToList() ?? [];
         if (source.Count == 0)
         {
-            if (list.EmptyView is View empty) Walk(empty, depth, null, null);
-            else if (list.EmptyView != null) text.Append(' ', depth * 2).AppendLine("\"" + list.EmptyView + "\"");
+            if (list.EmptyView != null) text.Append(' ', depth * 2).AppendLine("\"" + list.EmptyView + "\"");
             return;
         }
         var views = realized.GetValue(list, Cells);
         for (int n = 0; n < source.Count; n++)
         {
             object item = source[n];
-            var template = list.ItemTemplate is DataTemplateSelector selector ? selector.SelectTemplate(item, list) : list.ItemTemplate;
-            bool selected = list is SelectableItemsView s && (s.SelectedItem == item || s.SelectedItems?.Contains(item) == true);
+            var template = list.ItemTemplate;
+            bool selected = list is SelectableItemsView s && s.SelectedItem == item;
             text.Append(' ', depth * 2).AppendLine($"- item {n + 1}" + (selected ? " (selected)" : "") + (template == null ? ": " + item : ""));
             if (!views.TryGetValue(item, out View view) && template != null)
             {
@@ -100,7 +99,7 @@ sealed class TextScreen
         _ when IsField(e) => $"{e.GetType().Name} \"{Prop(e, "Title")}\": {Value(Prop(e, "Text") ?? Prop(e, "Date") ?? Prop(e, "Time"))}",
         Label l => string.IsNullOrEmpty(TextOf(l)) ? null : "\"" + TextOf(l) + "\"" + (Tappable(l) ? " (tap)" : ""),
         Button b => "[" + b.Text + "]" + (b.IsEnabled ? "" : " (disabled)"),
-        Entry en => $"Entry \"{en.Placeholder}\": {(en.IsPassword ? new string('*', en.Text?.Length ?? 0) : en.Text)}",
+        Entry en => $"Entry \"{en.Placeholder}\": {en.Text}",
         Editor ed => $"Editor \"{ed.Placeholder}\": {ed.Text}",
         Picker p => $"Picker \"{p.Title}\": {p.SelectedItem ?? "(none)"}   options: {string.Join(" | ", p.Items)}",
         CheckBox c => c.IsChecked ? "[x] checkbox" : "[ ] checkbox",
@@ -117,7 +116,7 @@ sealed class TextScreen
     static string TextOf(Element e) => e switch
     {
         _ when IsField(e) => Prop(e, "Title") as string,
-        Label l => l.FormattedText?.ToString() ?? l.Text,
+        Label l => l.Text,
         Button b => b.Text,
         Entry en => en.Placeholder,
         Editor ed => ed.Placeholder,
@@ -135,7 +134,6 @@ sealed class TextScreen
     static string Source(ImageSource s) => s switch
     {
         FileImageSource { File.Length: > 0 } f => f.File,
-        UriImageSource u => u.Uri?.ToString(),
         StreamImageSource => "(picture)",
         null or FileImageSource => "(none)",
         _ => s.ToString(),

@@ -44,7 +44,7 @@ public class ChildQuery
         return new ChildQuery(client, path.Concat(parts).ToList());
     }
 
-    string Folder(int depth) => Path.Combine(new[] { client.database_folder }.Concat(path.Take(depth)).ToArray());
+    string Folder() => Path.Combine(new[] { client.database_folder }.Concat(path).ToArray());
 
     #region Write
     public async Task PutAsync<T>(T obj) => Write(JsonSerializer.SerializeToNode(obj));
@@ -59,18 +59,7 @@ public class ChildQuery
     {
         lock (database_lock)
         {
-            // An ancestor's stored value may hold this node too: take it out there
-            for (int depth = 0; depth < path.Count; depth++)
-            {
-                string file = Path.Combine(Folder(depth), ValueFile);
-                if (!File.Exists(file)) continue;
-                JsonNode node = JsonNode.Parse(File.ReadAllText(file));
-                JsonNode parent = node;
-                for (int i = depth; i < path.Count - 1 && parent is JsonObject; i++) parent = parent[path[i]];
-                if (parent is JsonObject obj && obj.Remove(path[^1])) File.WriteAllText(file, node.ToJsonString());
-            }
-
-            string folder = Folder(path.Count);
+            string folder = Folder();
             if (Directory.Exists(folder)) Directory.Delete(folder, true);
             if (value == null) return;
             Directory.CreateDirectory(folder);
@@ -90,18 +79,9 @@ public class ChildQuery
     // "null" when nothing is stored
     public async Task<string> OnceAsJsonAsync() => ReadNode()?.ToJsonString() ?? "null";
 
-    // The node may sit inside the value of an ancestor: read from the deepest one holding a value
     JsonNode ReadNode()
     {
-        lock (database_lock)
-        {
-            int depth = path.Count;
-            while (depth > 0 && !File.Exists(Path.Combine(Folder(depth), ValueFile))) depth--;
-            if (!File.Exists(Path.Combine(Folder(depth), ValueFile))) depth = path.Count;
-            JsonNode node = Read(Folder(depth));
-            for (int i = depth; i < path.Count; i++) node = (node as JsonObject)?[path[i]];
-            return node;
-        }
+        lock (database_lock) return Read(Folder());
     }
 
     // The node's value with its child folders laid over it
@@ -115,17 +95,9 @@ public class ChildQuery
             JsonNode child = Read(child_folder);
             if (child == null) continue;
             if (node is not JsonObject) node = new JsonObject();
-            Overlay((JsonObject)node, Path.GetFileName(child_folder), child);
+            node[Path.GetFileName(child_folder)] = child;
         }
         return node;
-    }
-
-    // Objects merge key by key; anything else replaces
-    static void Overlay(JsonObject target, string key, JsonNode value)
-    {
-        if (target[key] is JsonObject old && value is JsonObject added)
-            foreach (var (k, v) in added.ToList()) { added.Remove(k); Overlay(old, k, v); }
-        else target[key] = value;
     }
     #endregion
 }
