@@ -21,3 +21,16 @@ public class MinLengthValidation : IValidation
     public bool Validate(object value) => (value?.ToString() ?? string.Empty).Length >= MinLength;
     #endregion
 }
+
+// Passes when the value's text matches Pattern (null counts as empty text)
+public class RegexValidation : IValidation
+{
+    #region Properties
+    public string Pattern { get; set; }
+    public string Message { get; set; } = "Invalid format";
+    #endregion
+
+    #region Methods
+    public bool Validate(object value) => System.Text.RegularExpressions.Regex.IsMatch(value?.ToString() ?? string.Empty, Pattern);
+    #endregion
+}

@@ -50,6 +50,16 @@ public class ProjectTests : PhoneTest
         Assert.Contains($"\"Start Date\": {Today}", screen);
         Assert.DoesNotContain("End Date", screen);
 
+        // An empty name, then a rate that is not a number, keep the page open with the field's message
+        screen = Run("tap Create Project");
+        Assert.Contains("=== NewProjectPage", screen);
+        Assert.Matches("\"Project Name\":\\s+#ProjectName_Entry\\s+\"Minimum 1 characters\"", screen);
+        screen = Run("type Project Name X", "type Hourly Rate 4x", "tap Create Project");
+        Assert.Contains("=== NewProjectPage", screen);
+        Assert.Matches("\"Hourly Rate\": 4x\\s+#ProjectHourlyRate_Entry\\s+\"Enter a number\"", screen);
+        Assert.DoesNotContain("App error", screen);
+        Assert.Empty(phone.OnUi(() => App.app_controller.Projects));
+
         screen = Run("photo " + Logo(), "tap ProjectLogo_Image", "type Project Name Site One", "type Description A web site",
                      "type Hourly Rate 45.50", $"date StartDate_Picker {Yesterday}", "tap Create Project");
         Assert.Contains("=== DashboardPage", screen);
