@@ -133,7 +133,7 @@ public sealed class DeviceHost : IDisposable
             screen.Draw(((IShellController)Shell).FlyoutHeader, "--- menu ---", true);
             foreach (var (item, title) in items) screen.Entry(item, title);
         }
-        else if (items.Count > 0 && Shell.FlyoutBehavior == FlyoutBehavior.Flyout) screen.Line("(menu: `menu` opens " + string.Join(", ", items.Select(i => i.title)) + ")");
+        else if (popups.Count == 0 && items.Count > 0 && Shell.FlyoutBehavior == FlyoutBehavior.Flyout) screen.Line("(menu: `menu` opens " + string.Join(", ", items.Select(i => i.title)) + ")");
         foreach (var alert in alerts.Take(1))
             screen.Line($"*** Alert: \"{alert.Title}\" {alert.Message}  {string.Join(" ", alert.Buttons.Select(b => "[" + b + "]"))}");
         foreach (string toast in Toast.Shown.Skip(toasts_seen)) screen.Line("Toast: " + toast);
@@ -173,6 +173,7 @@ public sealed class DeviceHost : IDisposable
         if (verb == "menu")
         {
             if (MenuItems().Count == 0) return "The app has no menu.";
+            if (Popup.OpenPopups.Count > 0) return "Menu does nothing while a popup is open.";
             Shell.FlyoutIsPresented = true;
             return null;
         }
