@@ -17,9 +17,9 @@ public class Image_Base64 : Image
     {
         try
         {
-            // The stream is decoded once and the same instance is returned on every factory call.
-            System.IO.MemoryStream stream = new System.IO.MemoryStream(Convert.FromBase64String((string)newValue));
-            ((Image)bindable).Source = ImageSource.FromStream(() => { return stream; });
+            // The string is decoded once and every factory call gets a new stream over the bytes.
+            byte[] image_bytes = Convert.FromBase64String((string)newValue);
+            ((Image)bindable).Source = ImageSource.FromStream(() => { return new System.IO.MemoryStream(image_bytes); });
         }
         catch { }
     }

@@ -11,14 +11,14 @@ public partial class Popup_ColorPicker : Popup
 	public Popup_ColorPicker()
 	{
         this.InitializeComponent();
-        // Stretches the layout to the display width in pixels, not device-independent units.
-        Layout_Grid.WidthRequest = DeviceDisplay.Current.MainDisplayInfo.Width;
+        // Stretches the layout to the display width in device-independent units.
+        Layout_Grid.WidthRequest = DeviceDisplay.Current.MainDisplayInfo.Width / DeviceDisplay.Current.MainDisplayInfo.Density;
     }
 
     public Popup_ColorPicker(string section)
     {
         this.InitializeComponent();
-        Layout_Grid.WidthRequest = DeviceDisplay.Current.MainDisplayInfo.Width;
+        Layout_Grid.WidthRequest = DeviceDisplay.Current.MainDisplayInfo.Width / DeviceDisplay.Current.MainDisplayInfo.Density;
 
         ColorBox_Label.Text = section;
         _section = section;

@@ -28,9 +28,8 @@ public partial class Popup_ConfirmationPage : Popup
     {
         InitializeComponent();
         // MainDisplayInfo.Width is in physical pixels, while WidthRequest takes device-independent
-        // units, so on a display with density above 1 the grid requests more than the screen
-        // width.
-        Layout_Grid.WidthRequest = DeviceDisplay.Current.MainDisplayInfo.Width;
+        // units, so the width is divided by the density.
+        Layout_Grid.WidthRequest = DeviceDisplay.Current.MainDisplayInfo.Width / DeviceDisplay.Current.MainDisplayInfo.Density;
         Title_Label.Text = _title;
         Message_Label.Text = _message;
 	}

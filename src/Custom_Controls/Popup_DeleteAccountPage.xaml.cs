@@ -20,10 +20,10 @@ public partial class Popup_DeleteAccountPage : Popup
 	{
 		if (Delete_Entry.IsValid)
 		{
+            Popup_LoadingPage popup_loading = new Popup_LoadingPage();
+
 			try
 			{
-                Popup_LoadingPage popup_loading = new Popup_LoadingPage();
-
                 Application.Current.MainPage.ShowPopup(popup_loading);
 
                 // The account is deleted before logout, and the settings page is refreshed after
@@ -41,6 +41,7 @@ public partial class Popup_DeleteAccountPage : Popup
             }
             catch(Exception err)
 			{
+                await popup_loading.CloseAsync();
                 await Toast.Make($"Something went wrong. {err.InnerException}", CommunityToolkit.Maui.Core.ToastDuration.Long, 14).Show();
             }
 

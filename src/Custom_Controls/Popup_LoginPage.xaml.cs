@@ -20,7 +20,7 @@ public partial class Popup_LoginPage : Popup
 		InitializeComponent();
 		BindingContext = this;
 
-		Layout_Grid.WidthRequest = DeviceDisplay.Current.MainDisplayInfo.Width - 40;
+		Layout_Grid.WidthRequest = DeviceDisplay.Current.MainDisplayInfo.Width / DeviceDisplay.Current.MainDisplayInfo.Density - 40;
 		// Init is started without being awaited, so the fields may be filled after the constructor
 		// returns. Any exception thrown inside it sits in the returned Task and is never observed.
 		Init();

@@ -22,8 +22,8 @@ public partial class Popup_SessionSettings : Popup
 #region --Functions--
 	private async Task Init()
 	{
-		// Width is the main display's width, so the grid spans the screen.
-		Container_Grid.WidthRequest = Microsoft.Maui.Devices.DeviceDisplay.Current.MainDisplayInfo.Width;
+		// Width is the main display's width in device-independent units, so the grid spans the screen.
+		Container_Grid.WidthRequest = Microsoft.Maui.Devices.DeviceDisplay.Current.MainDisplayInfo.Width / Microsoft.Maui.Devices.DeviceDisplay.Current.MainDisplayInfo.Density;
 	}
 
 	private void StartSession()

@@ -181,7 +181,7 @@ public partial class DashboardPage : ContentPage
 
         // is_busy keeps a second tap from starting another navigation. OnAppearing clears it when
         // the page shows again.
-        if (is_busy) return;
+        if (is_busy) { await popup_1.CloseAsync(); return; }
         is_busy = true;
 
         await popup_1.CloseAsync();

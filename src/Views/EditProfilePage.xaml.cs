@@ -43,7 +43,15 @@ public partial class EditDeveloperPage : ContentPage
         // When capture is not supported, no picker is shown and the loading popup just closes.
         if (MediaPicker.Default.IsCaptureSupported)
         {
-            FileResult photo = await MediaPicker.Default.PickPhotoAsync();
+            FileResult photo = null;
+            try
+            {
+                photo = await MediaPicker.Default.PickPhotoAsync();
+            }
+            catch (Exception ex)
+            {
+                await DisplayAlert("Error", "An error occurred: " + ex.Message, "Okay");
+            }
 
             string photo_base64 = string.Empty;
 

@@ -114,7 +114,15 @@ public partial class NewProjectPage : ContentPage, IQueryAttributable
         // popup simply closes.
         if (MediaPicker.Default.IsCaptureSupported)
         {
-            FileResult? photo = await MediaPicker.Default.PickPhotoAsync(null);
+            FileResult? photo = null;
+            try
+            {
+                photo = await MediaPicker.Default.PickPhotoAsync(null);
+            }
+            catch(Exception ex)
+            {
+                await DisplayAlert("Error", $"An error occurred: {ex.Message}", "Okay");
+            }
 
             string photo_base64 = string.Empty;
 

@@ -116,7 +116,9 @@ public partial class SettingsPage : ContentPage
     private async Task ThemePickerChanged()
     {
         // The selected string is matched against the same three literals used in Init, so the
-        // names must match picker_theme_options exactly.
+        // names must match picker_theme_options exactly. Replacing ItemsSource in Init leaves no
+        // selection for a moment, and that change is skipped.
+        if (Theme_Picker.SelectedIndex < 0) return;
         string? theme = Theme_Picker.Items[Theme_Picker.SelectedIndex];
 
         // Any exception from applying or saving the theme is swallowed, leaving the previous theme
