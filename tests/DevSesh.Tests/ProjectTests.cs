@@ -1,5 +1,9 @@
 // Issue 5: Dashboard, new/edit/delete project, unsaved-change prompts, opening a project and the developer profile.
+using System.Reflection;
+using CommunityToolkit.Maui.Views;
 using DataLibrary.Models;
+using Microsoft.Maui.ApplicationModel;
+using Microsoft.Maui.Media;
 using Microsoft.Maui.Storage;
 using Plugin.InAppBilling;
 using Xunit;
@@ -23,6 +27,24 @@ public class ProjectTests : PhoneTest
         string file = Path.Combine(root, "logo.png");
         File.WriteAllBytes(file, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGP4z8AAAAMBAQDJ/pLvAAAAAElFTkSuQmCC"));
         return file;
+    }
+
+    // A photo picker whose user has denied the photos permission
+    public class DeniedPicker : DispatchProxy
+    {
+        protected override object Invoke(MethodInfo method, object[] args) =>
+            method.Name == "get_IsCaptureSupported" ? true : Task.FromException<FileResult>(new PermissionException("Photos permission was denied."));
+    }
+
+    // Taps the photo with the permission denied: the error shows, and no popup stays open
+    void DeniedPhoto(string image)
+    {
+        phone.OnUi(() => typeof(MediaPicker).GetMethod("SetDefault", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, [DispatchProxy.Create<IMediaPicker, DeniedPicker>()]));
+        string screen = Run("tap " + image);
+        Assert.Contains("*** Alert: \"Error\" An error occurred: Photos permission was denied.", screen);
+        Assert.DoesNotContain("App error", screen);
+        Run("answer Okay");
+        Assert.Empty(phone.OnUi(() => Popup.OpenPopups));
     }
 
     [Fact]
@@ -73,6 +95,10 @@ public class ProjectTests : PhoneTest
         Assert.InRange(DateTimeOffset.Now.ToUnixTimeSeconds() - seconds, 0, 60);
         Assert.Equal(Convert.ToBase64String(File.ReadAllBytes(Logo())), p.Logo);
         Assert.Equal(("A web site", 45.50M, DateTime.Today.AddDays(-1)), (p.Description, p.HourlyRate, p.StartDate));
+
+        Run("tap New Project");
+        DeniedPhoto("ProjectLogo_Image");
+        Assert.Contains("Image (none) (tap)   #ProjectLogo_Image", phone.Screen());
     }
 
     [Fact]
@@ -148,6 +174,18 @@ public class ProjectTests : PhoneTest
         string screen = Run("tap item 2");
         Assert.Contains("=== ViewProjectPage", screen);
         Assert.Contains("\"Beta\"   #Lbl_ProjectName", screen);
+
+        // New Project tapped while a card's page is opening: that tap's loading popup closes again
+        Run("back");
+        phone.OnUi(() =>
+        {
+            var page = (DevSesh.Views.DashboardPage)Shell.Current.CurrentPage;
+            page.SelectedItem = page.Projects[0];
+            typeof(DevSesh.Views.DashboardPage).GetMethod("NewProject_Button_Clicked", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(page, [null, EventArgs.Empty]);
+        });
+        phone.Settle();
+        Assert.Contains("\"Alpha\"   #Lbl_ProjectName", phone.Screen());
+        Assert.Empty(phone.OnUi(() => Popup.OpenPopups));
     }
 
     [Fact]
@@ -171,6 +209,16 @@ public class ProjectTests : PhoneTest
         screen = Run("tap Ada");
         Assert.Contains("TextField \"Developer Name\": Ada ", screen);
         Assert.Contains("\"Developer Since\": 2020-05-01", screen);
+
+        // a redraw loads the picture again, and each load reads the whole image
+        byte[][] loads = phone.OnUi(() => Enumerable.Range(0, 2).Select(_ =>
+        {
+            var ms = new MemoryStream();
+            ((StreamImageSource)((Image)Shell.Current.CurrentPage.FindByName("ProfilePic_Image")).Source).Stream(CancellationToken.None).Result.CopyTo(ms);
+            return ms.ToArray();
+        }).ToArray());
+        Assert.Equal([File.ReadAllBytes(Logo()), File.ReadAllBytes(Logo())], loads);
+        DeniedPhoto("ProfilePic_Image");
         Assert.Contains("=== DashboardPage", Run("tap Back"));
     }
 
