@@ -44,10 +44,10 @@ public abstract class PhoneTest : IDisposable
         return Run("tap Continue as Guest");
     }
 
-    // The WidthRequest of the top popup's named grid, and the screen's width in device-independent units
-    protected (double popup, double screen) PopupWidth(string grid) => phone.OnUi(() =>
-        (((VisualElement)((Element)CommunityToolkit.Maui.Views.Popup.OpenPopups.Last()).FindByName(grid)).WidthRequest,
-         DeviceDisplay.Current.MainDisplayInfo.Width / DeviceDisplay.Current.MainDisplayInfo.Density));
+    // The top popup's named grid asks for no more than the screen's width in device-independent units
+    protected void AssertPopupFitsTheScreen(string grid) => phone.OnUi(() =>
+        Xunit.Assert.InRange(((VisualElement)((Element)CommunityToolkit.Maui.Views.Popup.OpenPopups.Last()).FindByName(grid)).WidthRequest,
+            1, DeviceDisplay.Current.MainDisplayInfo.Width / DeviceDisplay.Current.MainDisplayInfo.Density));
 
     public void Dispose()
     {

@@ -58,8 +58,7 @@ public class SessionTests : PhoneTest
         StartAsGuest();
         string screen = Run("tap New Project", "type Project Name Beta", "tap Create Project", "tap item 1", "tap Start Session");
         Assert.Contains("--- popup Popup_SessionSettings", screen);
-        var (popup, width) = PopupWidth("Container_Grid");
-        Assert.InRange(popup, 1, width);
+        AssertPopupFitsTheScreen("Container_Grid");
         screen = Run("tap Cancel");
         Assert.Contains("\"No sessions yet\"", screen);
         Assert.Empty(Sessions());

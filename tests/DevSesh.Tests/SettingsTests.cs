@@ -56,8 +56,7 @@ public class SettingsTests : PhoneTest
         NewProject("Alpha");
         Run("menu", "tap Settings");
         Assert.Contains("\"219\"   #BlueValue_Label", Run("tap Project_Border")); // #3498DB
-        var (popup, width) = PopupWidth("Layout_Grid");
-        Assert.InRange(popup, 1, width);
+        AssertPopupFitsTheScreen("Layout_Grid");
         string screen = Run("slide RedValue_Slider 1", "slide GreenValue_Slider 0.5");
         Assert.Contains("\"255\"   #RedValue_Label", screen);
         Assert.Contains("\"128\"   #GreenValue_Label", screen);

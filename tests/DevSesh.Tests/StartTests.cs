@@ -11,8 +11,7 @@ public class StartTests : PhoneTest
         string screen = Start();
         Assert.Contains("=== LoginPage", screen);
         Assert.Contains("--- popup Popup_LoginPage", screen);
-        var (popup, width) = PopupWidth("Layout_Grid");
-        Assert.InRange(popup, 1, width);
+        AssertPopupFitsTheScreen("Layout_Grid");
 
         screen = Run("tap Continue as Guest");
         Assert.Contains("=== DashboardPage", screen);
