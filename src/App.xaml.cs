@@ -1,20 +1,22 @@
-using Microsoft.Maui.Controls;
+using DataLibrary.Controllers;
+using DevSesh.Controllers;
+using Firebase.Auth;
 
 namespace DevSesh {
-    public partial class App : global::Microsoft.Maui.Controls.Application {
+    public partial class App : Application {
         /// <summary>
         /// Assigned from the constructor argument, so it stays null until the first App instance is
         /// built; static readers must not run before that.
         /// </summary>
-        public static global::Firebase.Auth.FirebaseAuthClient auth_client;
+        public static FirebaseAuthClient auth_client;
 
-        public static global::DataLibrary.Controllers.AppController app_controller = new global::DataLibrary.Controllers.AppController();
+        public static AppController app_controller = new AppController();
 
-        public static global::DevSesh.Controllers.AdController ad_controller = new global::DevSesh.Controllers.AdController();
+        public static AdController ad_controller = new AdController();
 
-        public static global::DevSesh.Controllers.AccountController account_controller;
+        public static AccountController account_controller;
 
-        public App(global::Firebase.Auth.FirebaseAuthClient authClient) {
+        public App(FirebaseAuthClient authClient) {
             this.InitializeComponent();
             auth_client = authClient;
 
@@ -22,7 +24,7 @@ namespace DevSesh {
             // constructed from this instance.
             app_controller.Init();
             ad_controller.Init();
-            account_controller = new global::DevSesh.Controllers.AccountController(app_controller);
+            account_controller = new AccountController(app_controller);
             MainPage = new AppShell();
         }
     }

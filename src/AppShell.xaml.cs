@@ -1,7 +1,5 @@
-using Microsoft.Maui.Controls;
-
 namespace DevSesh {
-    public partial class AppShell : global::Microsoft.Maui.Controls.Shell {
+    public partial class AppShell : Shell {
         /// <summary>
         /// Routes are registered after InitializeComponent, so the shell's own content is already
         /// declared when these detail pages become reachable by name.
