@@ -38,7 +38,7 @@ public partial class DashboardPage : ContentPage
     /// The getter always reads the colour profile, and the setter ignores the value. Assigning any
     /// value only tells bindings to read the profile again.
     /// </summary>
-    public Microsoft.Maui.Graphics.Color Color_Projects
+    public Color Color_Projects
     {
         get { return App.app_controller.ColorProfile.Projects; }
         set
@@ -46,7 +46,7 @@ public partial class DashboardPage : ContentPage
             OnPropertyChanged(nameof(Color_Projects));
         }
     }
-    public Microsoft.Maui.Graphics.Color Color_Sessions
+    public Color Color_Sessions
     {
         get { return App.app_controller.ColorProfile.Sessions; }
         set
@@ -54,7 +54,7 @@ public partial class DashboardPage : ContentPage
             OnPropertyChanged(nameof(Color_Sessions));
         }
     }
-    public Microsoft.Maui.Graphics.Color Color_Tasks
+    public Color Color_Tasks
     {
         get { return App.app_controller.ColorProfile.Tasks; }
         set
@@ -79,13 +79,13 @@ public partial class DashboardPage : ContentPage
             switch (App.app_controller.AppTheme)
             {
                 case "System":
-                    Microsoft.Maui.Controls.Application.Current.UserAppTheme = Microsoft.Maui.ApplicationModel.AppTheme.Unspecified;
+                    Application.Current.UserAppTheme = AppTheme.Unspecified;
                     break;
                 case "Light":
-                    Microsoft.Maui.Controls.Application.Current.UserAppTheme = Microsoft.Maui.ApplicationModel.AppTheme.Light;
+                    Application.Current.UserAppTheme = AppTheme.Light;
                     break;
                 case "Dark":
-                    Microsoft.Maui.Controls.Application.Current.UserAppTheme = Microsoft.Maui.ApplicationModel.AppTheme.Dark;
+                    Application.Current.UserAppTheme = AppTheme.Dark;
                     break;
             }
         }
@@ -142,9 +142,9 @@ public partial class DashboardPage : ContentPage
         // width of 400 and a span of 2, that gives 170, and 170 / 1.77 gives a top section about
         // 96 high.
         double sectionwidth = (Projects_CollectionView.Width / GridItemLayout_CollectionView.Span) - 30;
-        double hh = sectionwidth / 1.7700;
+        double top_section_height = sectionwidth / 1.7700;
 
-        App.app_controller.Projects.ForEach(h => h.Display_TopSectionHeight = (int)hh);
+        App.app_controller.Projects.ForEach(x => x.Display_TopSectionHeight = (int)top_section_height);
 
         // The collection is replaced rather than changed in place, so the property change must be
         // raised for the bound list to refresh.
@@ -166,31 +166,31 @@ public partial class DashboardPage : ContentPage
     }
     private async void OpenNewProjectPage()
     {
-        Popup_LoadingPage popup_1 = new();
-        this.ShowPopup(popup_1);
+        Popup_LoadingPage popup_loading = new();
+        this.ShowPopup(popup_loading);
 
         // At or above the free limit, and without the ads-removed purchase, the upgrade popup is
         // shown instead of the new project page.
         if (App.app_controller.Projects.Count >= App.ad_controller.MaxProjectsBeforePro
             && !App.ad_controller.IAP_AdsRemoved)
         {
-            await popup_1.CloseAsync();
+            await popup_loading.CloseAsync();
             Popup_UpgradeProject();
             return;
         }
 
         // is_busy keeps a second tap from starting another navigation. OnAppearing clears it when
         // the page shows again.
-        if (is_busy) { await popup_1.CloseAsync(); return; }
+        if (is_busy) { await popup_loading.CloseAsync(); return; }
         is_busy = true;
 
-        await popup_1.CloseAsync();
+        await popup_loading.CloseAsync();
         await Shell.Current.GoToAsync("NewProjectPage", true, new Dictionary<string, object> { { "edit_project", false }, { "project", new ProjectModel() } });
     }
     private void Popup_UpgradeProject()
     {
-        Popup_UpgradePage popup_1 = new();
-        this.ShowPopup(popup_1);
+        Popup_UpgradePage popup_upgrade = new();
+        this.ShowPopup(popup_upgrade);
     }
     private async void Popup_ProModeLogin()
     {
@@ -202,9 +202,9 @@ public partial class DashboardPage : ContentPage
             Popup_LoginPage popup = new();
             object result = await this.ShowPopupAsync(popup);
 
-            if (result is bool @b)
+            if (result is bool logged_in)
             {
-                if (@b) LoadData();
+                if (logged_in) LoadData();
             }
         }
     }
@@ -213,10 +213,9 @@ public partial class DashboardPage : ContentPage
         if (is_busy) return;
         is_busy = true;
 
-        var passProject = SelectedItem;
         await Shell.Current.GoToAsync("ViewProjectPage", true, new Dictionary<string, object>()
         {
-            { "project", passProject }
+            { "project", SelectedItem }
         });
 
         SelectedItem = null;
