@@ -38,12 +38,9 @@ public partial class Popup_ColorPicker : Popup
                 break;
         }
         ColorBox_Border.BackgroundColor = selection;
-        byte r = 0;
-        byte g = 0;
-        byte b = 0;
         // Reads back byte channels so labels show 0–255 and sliders get 0–1, e.g. 128 becomes 128
         // / 255 ≈ 0.502.
-        ColorBox_Border.BackgroundColor.ToRgb(out r, out g, out b);
+        ColorBox_Border.BackgroundColor.ToRgb(out byte r, out byte g, out byte b);
 
         RedValue_Label.Text = r.ToString();
         RedValue_Slider.Value = r / 255d;
@@ -55,13 +52,9 @@ public partial class Popup_ColorPicker : Popup
 
     private void ColorChange()
     {
-        float r = 0;
-        float g = 0;
-        float b = 0;
-
-        r = (float)RedValue_Slider.Value;
-        g = (float)GreenValue_Slider.Value;
-        b = (float)BlueValue_Slider.Value;
+        float r = (float)RedValue_Slider.Value;
+        float g = (float)GreenValue_Slider.Value;
+        float b = (float)BlueValue_Slider.Value;
         // Sliders run 0–1; labels show the rounded byte, e.g. 0.5 becomes 128.
         RedValue_Label.Text = MathF.Round(255 * r).ToString();
         GreenValue_Label.Text = MathF.Round(255 * g).ToString();

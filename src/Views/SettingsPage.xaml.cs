@@ -156,10 +156,10 @@ public partial class SettingsPage : ContentPage
 
     private async Task Popup_CreateColorPicker(string section)
     {
-        Custom_Controls.Popup_ColorPicker popup_ColorPickerpicker = new Custom_Controls.Popup_ColorPicker(section);
+        Custom_Controls.Popup_ColorPicker popup_ColorPicker = new Custom_Controls.Popup_ColorPicker(section);
         // Colours are reloaded only after the popup closes, so the borders show whatever the popup
         // saved.
-        await this.ShowPopupAsync(popup_ColorPickerpicker);
+        await this.ShowPopupAsync(popup_ColorPicker);
         await App.app_controller.LoadAppColors();
         SetAppColorBackgrounds();
     }
