@@ -5,9 +5,7 @@ using System.Reflection;
 using DataLibrary.Models;
 using Microsoft.Maui.Layouts;
 using System.Threading.Tasks;
-using Plugin.MauiMTAdmob; // Import the Plugin.MauiMTAdmob namespace
 using DevSesh.Method;
-using Firebase.Auth.Providers;
 using CommunityToolkit.Maui.Views;
 using DevSesh.Custom_Controls;
 
@@ -204,10 +202,9 @@ public partial class ViewProjectPage : ContentPage, IQueryAttributable
             Current_ProjectId = query["ProjectId"].ToString();
         }
         // The dashboard passes the ProjectModel itself under "project"; Update looks it up by id.
-        if (query.TryGetValue("project", out var schedule))
+        if (query.TryGetValue("project", out var project))
         {
-            var newProject = schedule as ProjectModel;
-            Current_ProjectId = newProject?.Id;
+            Current_ProjectId = (project as ProjectModel)?.Id;
         }
         if (query.ContainsKey("SessionId"))
         {
@@ -294,11 +291,9 @@ public partial class ViewProjectPage : ContentPage, IQueryAttributable
             {
                 CurrentSessionStarted_Label.Text = "Session started: " + active_session.ClockIn.Value.ToString("h:mm tt");
 
-                DateTime? start = active_session.ClockIn;
-                DateTime? now = DateTime.Now;
-                TimeSpan elapsed = now.Value - start.Value;
+                TimeSpan elapsed = DateTime.Now - active_session.ClockIn.Value;
 
-                CurrentSessionTimeElapsed_Label.Text = ConvertTimeElapsed(elapsed) ?? "";
+                CurrentSessionTimeElapsed_Label.Text = ConvertTimeElapsed(elapsed);
             }
 
             // Awaiting keeps the UI thread free between ticks, so labels refresh about once a
@@ -326,7 +321,7 @@ public partial class ViewProjectPage : ContentPage, IQueryAttributable
         Popup_SessionSettings popup = new Popup_SessionSettings();
         object result = await this.ShowPopupAsync(popup);
 
-        if (result is bool @b && @b)
+        if (result is bool start_session && start_session)
         {
             Current_Project.Sessions.Add(new SessionModel { Id = $"{DateTimeOffset.Now.ToUnixTimeSeconds()}_session", ClockIn = DateTime.Now });
             await App.app_controller.SaveProjects_ToDevice();
