@@ -37,7 +37,7 @@ public partial class Popup_DeleteAccountPage : Popup
 
 				await CloseAsync();
 
-                await Toast.Make($"Successfully deleted account", CommunityToolkit.Maui.Core.ToastDuration.Short, 14).Show();
+                await Toast.Make("Successfully deleted account", CommunityToolkit.Maui.Core.ToastDuration.Short, 14).Show();
             }
             catch(Exception err)
 			{

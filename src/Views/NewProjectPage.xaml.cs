@@ -43,7 +43,7 @@ public partial class NewProjectPage : ContentPage, IQueryAttributable
 
         if (EditProject)
         {
-            PageTitle_Label.Text = $"Edit Project";
+            PageTitle_Label.Text = "Edit Project";
 
             ProjectLogo_Image.Base64Source = Project.Logo;
             ProjectName_Entry.Text = Project.Name;
@@ -242,7 +242,7 @@ public partial class NewProjectPage : ContentPage, IQueryAttributable
         saved_project.Description = ProjectDescription_Entry.Text;
         saved_project.HourlyRate = string.IsNullOrEmpty(ProjectHourlyRate_Entry.Text) ? 0.0M : decimal.Parse(ProjectHourlyRate_Entry.Text);
         saved_project.StartDate = StartDate_Picker.Date.Value;
-        saved_project.EndDate = EndDate_Picker.Date is not null ? EndDate_Picker.Date : null;
+        saved_project.EndDate = EndDate_Picker.Date;
 
         App.app_controller.SaveProjects_ToDevice();
 

@@ -34,7 +34,7 @@ public partial class NewTaskPage : ContentPage, IQueryAttributable
 
             // Focus waits for Loaded, since the field cannot take focus before it is in the visual
             // tree.
-            TaskName_Entry.Loaded += (b, d) => TaskName_Entry.Focus();
+            TaskName_Entry.Loaded += (sender, e) => TaskName_Entry.Focus();
         }
 
         if (EditTask == true)
@@ -188,8 +188,8 @@ public partial class NewTaskPage : ContentPage, IQueryAttributable
         // Expects "new_task", "session" and "task" in every navigation query; a missing key throws
         // and a non-bool "new_task" fails the cast.
         bool new_task = (bool)query["new_task"];
-        Session = (query["session"] as SessionModel);
-        SessionTask = (query["task"] as TaskModel);
+        Session = query["session"] as SessionModel;
+        SessionTask = query["task"] as TaskModel;
 
         if (new_task == true)
         {
