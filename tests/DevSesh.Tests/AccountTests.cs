@@ -1,4 +1,4 @@
-// Issue 4: the account jobs: sign in, remember me, sign up, reset password, guest, log out, delete account, offline, last sync.
+// The account jobs: sign in, remember me, sign up, reset password, guest, log out, delete account, offline, last sync.
 using CommunityToolkit.Maui.Views;
 using Firebase.Auth;
 using Firebase.Database;

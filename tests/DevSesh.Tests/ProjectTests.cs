@@ -1,4 +1,4 @@
-// Issue 5: Dashboard, new/edit/delete project, unsaved-change prompts, opening a project and the developer profile.
+// Dashboard, new/edit/delete project, unsaved-change prompts, opening a project and the developer profile.
 using System.Reflection;
 using CommunityToolkit.Maui.Views;
 using DataLibrary.Models;

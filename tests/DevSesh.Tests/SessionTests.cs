@@ -1,4 +1,4 @@
-// Issue 6: project page, session timer, view/edit/delete a session, new/edit/delete a task.
+// Project page, session timer, view/edit/delete a session, new/edit/delete a task.
 using System.Reflection;
 using System.Text.Json;
 using System.Text.RegularExpressions;

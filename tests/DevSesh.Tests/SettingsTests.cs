@@ -1,4 +1,4 @@
-// Issue 7: the Settings jobs: theme, colours, clearing data, upload and download, contact email, background sync.
+// The Settings jobs: theme, colours, clearing data, upload and download, contact email, background sync.
 using CommunityToolkit.Maui.Views;
 using Firebase.Database;
 using Microsoft.Maui.ApplicationModel;

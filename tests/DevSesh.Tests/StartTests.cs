@@ -1,4 +1,4 @@
-// Issue 3: DevSesh starts on the phone stand-in.
+// DevSesh starts on the phone stand-in.
 using Xunit;
 
 namespace DevSesh.Tests;

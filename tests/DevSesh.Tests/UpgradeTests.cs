@@ -1,4 +1,4 @@
-// Issue 8: the Upgrade page and popup, ads, restore and the confirmation popup, on the billing and ad stand-ins.
+// The Upgrade page and popup, ads, restore and the confirmation popup, on the billing and ad stand-ins.
 using CommunityToolkit.Maui.Views;
 using DataLibrary.Models;
 using DevSesh.Custom_Controls;
