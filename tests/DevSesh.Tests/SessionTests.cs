@@ -67,8 +67,9 @@ public class SessionTests : PhoneTest
         SessionModel s = Assert.Single(Sessions());
         Assert.True(s.ClockOut == null && (DateTime.Now - s.ClockIn.Value).TotalSeconds < 10);
         Assert.NotNull(Assert.Single(Saved()).ClockIn);
-        Assert.Contains($"\"Session started: {s.ClockIn:h:mm tt}\"", screen);
         Assert.Matches("^00:00:0\\d$", Elapsed(Elapsed()));
+        // the labels are written on the timer's tick, so read once it has ticked
+        Assert.Contains($"\"Session started: {s.ClockIn:h:mm tt}\"", phone.Screen());
 
         Assert.Matches("\"Active\"\\s+\"Beta\"", Run("back"));
     }
