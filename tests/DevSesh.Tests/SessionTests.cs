@@ -63,7 +63,7 @@ public class SessionTests : PhoneTest
         Assert.Contains("\"No sessions yet\"", screen);
         Assert.Empty(Sessions());
 
-        screen = Run("tap Start Session", "tap Start Session");
+        Run("tap Start Session", "tap Start Session");
         SessionModel s = Assert.Single(Sessions());
         Assert.True(s.ClockOut == null && (DateTime.Now - s.ClockIn.Value).TotalSeconds < 10);
         Assert.NotNull(Assert.Single(Saved()).ClockIn);
